@@ -24,7 +24,7 @@ namespace VerifyPackagesdeployed
         static void Main(string[] args)
         {
             bool bWarn = false;
-            string sPkgXmlFile = @".\VerifyPackagesDeployed.xml";
+            string sPkgXmlFile = System.IO.Path.Combine(".", "VerifyPackagesDeployed.xml");
 
             // Check for an optional file paty
             if ((null != args) && (1 == args.Length))
