@@ -207,6 +207,7 @@ namespace VerifyPackagesdeployed
         /// 2 indicates that only the second version is missing.
         /// 3 indicates that only the first version is missing.
         /// 4 indicates that both versions are missing.
+        /// -2 indicates that a part of a version could not be read as a number.
         /// </returns>
         private static int CompareVersionNumbers(string sReference, string sVersion)
         {
@@ -265,6 +266,7 @@ namespace VerifyPackagesdeployed
             }
             catch (Exception)
             {
+                iRet = -2;
             }
 
             return iRet;

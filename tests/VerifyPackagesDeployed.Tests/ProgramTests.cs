@@ -51,6 +51,7 @@ namespace VerifyPackagesdeployed.Tests
             Install("LaterAllowedKey", "2.1");
             Install("LaterRefusedKey", "3.1");
             Install("OlderKey", "4.1");
+            Install("NotNumericKey", "6.0-beta");
 
             string sFile = Path.Combine(s_sTempDir, "packages.xml");
             File.WriteAllText(sFile,
@@ -61,6 +62,7 @@ namespace VerifyPackagesdeployed.Tests
                 "<Package DisplayName=\"Older Tool\" DisplayVersion=\"4.2\" UninstallKey=\"OlderKey\" />" +
                 "<Package DisplayName=\"Absent Tool\" DisplayVersion=\"5.0\" UninstallKey=\"AbsentKey\" />" +
                 "<Package DisplayName=\"Unversioned Tool\" UninstallKey=\"UnversionedKey\" />" +
+                "<Package DisplayName=\"Not Numeric Tool\" DisplayVersion=\"6.0\" UninstallKey=\"NotNumericKey\" AllowLaterVersion=\"1\" />" +
                 "</Packages></Installer>");
 
             // The steps as Main joins them
@@ -73,7 +75,7 @@ namespace VerifyPackagesdeployed.Tests
             string sMessage = (string)Call("ConstructWarningMessage");
 
             var listed = sMessage.Split(new[] { "\r\n" }, StringSplitOptions.None).Where(l => l.StartsWith("    ")).Select(l => l.Trim());
-            Assert.Equal(new[] { "Later Refused Tool", "Older Tool", "Absent Tool" }, listed);
+            Assert.Equal(new[] { "Later Refused Tool", "Older Tool", "Absent Tool", "Not Numeric Tool" }, listed);
             Assert.Contains("uninstall Suite and the tools", sMessage);
         }
 
