@@ -222,9 +222,9 @@ namespace VerifyPackagesdeployed
                     string[] sRefBits = sReference.Split(SplitChar);
                     string[] sVerBits = sVersion.Split(SplitChar);
 
-                    bool bMatch = false;
+                    bool bDiffers = false;
                     int iCount = sRefBits.Length;
-                    for (int iPos = 0; (iPos < iCount) && !bMatch; iPos++)
+                    for (int iPos = 0; (iPos < iCount) && !bDiffers; iPos++)
                     {
                         int iRef = 0;
                         int iVer = 0;
@@ -241,13 +241,13 @@ namespace VerifyPackagesdeployed
                         {
                             // The test version is NEWER than the reference
                             iRet = 1;
-                            bMatch = true;
+                            bDiffers = true;
                         }
                         else if (iVer < iRef)
                         {
                             // The test version is OLDER than the reference
                             iRet = -1;
-                            bMatch = true;
+                            bDiffers = true;
                         }
                     }
                 }
